@@ -1,0 +1,71 @@
+using System;
+using System.IO.Ports;
+
+namespace ZenleVo.Services
+{
+    public class CallerIdEventArgs : EventArgs
+    {
+        public string PhoneNumber { get; }
+        public DateTime Timestamp { get; }
+
+        public CallerIdEventArgs(string phoneNumber)
+        {
+            PhoneNumber = phoneNumber;
+            Timestamp = DateTime.Now;
+        }
+    }
+
+    public class CallerIdService
+    {
+        private SerialPort? _serialPort;
+        private bool _isActive = false;
+
+        public event EventHandler<CallerIdEventArgs>? CallerIdReceived;
+
+        public bool IsActive => _isActive;
+
+        public void StartListening(string portName, int baudRate = 9600)
+        {
+        }
+
+        public void StopListening()
+        {
+            if (_serialPort != null && _serialPort.IsOpen)
+            {
+                _serialPort.Close();
+                _serialPort.Dispose();
+                _serialPort = null;
+            }
+            _isActive = false;
+        }
+
+        private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            if (_serialPort == null) return;
+            try
+            {
+                var incomingData = _serialPort.ReadExisting();
+                var phoneNumber = ParsePhoneNumber(incomingData);
+                if (!string.IsNullOrEmpty(phoneNumber))
+                {
+                    OnCallerIdReceived(phoneNumber);
+                }
+            }
+            catch (Exception)
+            {
+                // Silent fallback
+            }
+        }
+
+        private string ParsePhoneNumber(string rawData)
+        {
+            // A simple protocol-free parser returning the trimmed string
+            return rawData.Trim();
+        }
+
+        protected virtual void OnCallerIdReceived(string phoneNumber)
+        {
+            CallerIdReceived?.Invoke(this, new CallerIdEventArgs(phoneNumber));
+        }
+    }
+}
