@@ -23,7 +23,7 @@ namespace ZenleVo.Services
 
         private string _cookieHeader = string.Empty;
 
-        public SyncService()
+        public SyncService(string baseAddress = "https://panel.example/")
         {
             _appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenleVo");
             _dbFilePath = Path.Combine(_appDataFolder, "local_store.db");
@@ -31,7 +31,7 @@ namespace ZenleVo.Services
 
             _httpClient = new HttpClient
             {
-                BaseAddress = new Uri("https://panel.example/"),
+                BaseAddress = new Uri(baseAddress),
                 Timeout = TimeSpan.FromSeconds(15)
             };
 
