@@ -57,6 +57,7 @@ namespace ZenleVo
 
             // Events
             _syncService.ConnectionStatusChanged += SyncService_ConnectionStatusChanged;
+            _callerIdService.CallerIdReceived += CallerIdService_CallerIdReceived;
 
             // Sync timer running every 30 seconds
             _syncTimer = new System.Windows.Threading.DispatcherTimer();
@@ -244,6 +245,11 @@ namespace ZenleVo
                     StatusText.Text = "Çevrimdışı (Yedekler Aktif)";
                 }
             });
+        }
+
+        private void CallerIdService_CallerIdReceived(object? sender, CallerIdEventArgs e)
+        {
+            SendIpcResponse("caller_id", new { phone = e.PhoneNumber });
         }
 
         // Panel Controls

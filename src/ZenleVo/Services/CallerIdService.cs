@@ -26,6 +26,20 @@ namespace ZenleVo.Services
 
         public void StartListening(string portName, int baudRate = 9600)
         {
+            StopListening();
+            try
+            {
+                _serialPort = new SerialPort(portName, baudRate);
+                _serialPort.DataReceived += SerialPort_DataReceived;
+                _serialPort.Open();
+                _isActive = true;
+            }
+            catch (Exception)
+            {
+                // Silent fallback
+                _serialPort?.Dispose();
+                _serialPort = null;
+            }
         }
 
         public void StopListening()
