@@ -56,6 +56,9 @@ namespace ZenleVo
                 return;
             }
 
+            Log("Windows ile otomatik başlatma kaydediliyor...");
+            Services.StartupService.RegisterForStartup();
+
             Log("Mutex kilidi alindi, ana pencere yükleniyor...");
             base.OnStartup(e);
         }
