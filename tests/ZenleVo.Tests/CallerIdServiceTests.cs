@@ -38,7 +38,9 @@ namespace ZenleVo.Tests
 
             _callerId.StartListening($"{_folder}/app");
             Assert.True(_callerId.IsActive);
-            File.WriteAllText($"{_folder}/modem", "05321234567\r\n");
+            File.WriteAllText($"{_folder}/modem", "0532");
+            Thread.Sleep(300);
+            File.WriteAllText($"{_folder}/modem", "1234567\r\n");
 
             Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal("05321234567", received);

@@ -17,7 +17,7 @@ namespace ZenleVo.Tests
             {""id"": 2, ""totalAmount"": ""125.50"", ""paymentType"": ""card"", ""status"": ""done"", ""createdAt"": ""2026-12-10T12:05:00Z""}]}";
         private const string Products = @"[
             {""id"": 7, ""name"": ""Lahmacun"", ""price"": 120.25, ""category"": {""name"": ""Pide""}, ""isAvailable"": true},
-            {""id"": 8, ""name"": ""Ayran"", ""price"": ""30"", ""isAvailable"": false}]";
+            {""id"": 8, ""name"": ""Ayran"", ""price"": ""30"", ""category"": null, ""isAvailable"": false}]";
         private const string Customers = @"[
             {""id"": 3, ""name"": ""Ayşe Yılmaz"", ""phone"": ""05321234567"", ""address"": ""Kadıköy""},
             {""id"": 4, ""name"": ""Mehmet Kaya""}]";
@@ -87,6 +87,19 @@ namespace ZenleVo.Tests
             Assert.Equal(2, Rows("SELECT id FROM orders").Count);
             Assert.Equal(2, Rows("SELECT id FROM products").Count);
             Assert.Empty(Rows("SELECT id FROM customers"));
+        }
+
+        [Fact]
+        public async Task SyncFailsWhenTheServerRefusesAList()
+        {
+            bool completed = false;
+            _sync.SyncCompleted += (_, _) => completed = true;
+            _sync.UpdateCookies("session=abc");
+            File.Delete(Path.Combine(_root, "served", "customers.json"));
+
+            Assert.False(await _sync.PerformFullSyncAsync());
+            Assert.False(completed);
+            Assert.Empty(Rows("SELECT value FROM sync_metadata"));
         }
 
         [Fact]

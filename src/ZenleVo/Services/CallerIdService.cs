@@ -19,6 +19,7 @@ namespace ZenleVo.Services
     {
         private SerialPort? _serialPort;
         private bool _isActive = false;
+        private string _pending = string.Empty;
 
         public event EventHandler<CallerIdEventArgs>? CallerIdReceived;
 
@@ -51,6 +52,7 @@ namespace ZenleVo.Services
                 _serialPort = null;
             }
             _isActive = false;
+            _pending = string.Empty;
         }
 
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
@@ -58,11 +60,18 @@ namespace ZenleVo.Services
             if (_serialPort == null) return;
             try
             {
-                var incomingData = _serialPort.ReadExisting();
-                var phoneNumber = ParsePhoneNumber(incomingData);
-                if (!string.IsNullOrEmpty(phoneNumber))
+                // A message may come in pieces: only lines the modem has ended are parsed
+                _pending += _serialPort.ReadExisting();
+                int end;
+                while ((end = _pending.IndexOfAny(new[] { '\r', '\n' })) >= 0)
                 {
-                    OnCallerIdReceived(phoneNumber);
+                    var incomingData = _pending.Substring(0, end);
+                    _pending = _pending.Substring(end + 1);
+                    var phoneNumber = ParsePhoneNumber(incomingData);
+                    if (!string.IsNullOrEmpty(phoneNumber))
+                    {
+                        OnCallerIdReceived(phoneNumber);
+                    }
                 }
             }
             catch (Exception)

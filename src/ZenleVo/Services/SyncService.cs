@@ -202,6 +202,7 @@ namespace ZenleVo.Services
         private async Task SyncOrdersAsync()
         {
             var response = await _httpClient.GetAsync("/api/orders");
+            response.EnsureSuccessStatusCode();
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
@@ -267,6 +268,7 @@ namespace ZenleVo.Services
         private async Task SyncProductsAsync()
         {
             var response = await _httpClient.GetAsync("/api/menu/products");
+            response.EnsureSuccessStatusCode();
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
@@ -291,7 +293,7 @@ namespace ZenleVo.Services
                                     int id = el.GetProperty("id").GetInt32();
                                     string name = el.GetProperty("name").GetString() ?? "";
                                     double price = Convert.ToDouble(el.GetProperty("price").GetRawText().Trim('"'), CultureInfo.InvariantCulture);
-                                    string cat = el.TryGetProperty("category", out var catEl) && catEl.TryGetProperty("name", out var cn) ? cn.GetString() ?? "" : "";
+                                    string cat = el.TryGetProperty("category", out var catEl) && catEl.ValueKind == JsonValueKind.Object && catEl.TryGetProperty("name", out var cn) ? cn.GetString() ?? "" : "";
                                     int avail = el.TryGetProperty("isAvailable", out var a) && a.ValueKind == JsonValueKind.True ? 1 : 0;
 
                                     using (var cmd = new SQLiteCommand(@"
@@ -317,6 +319,7 @@ namespace ZenleVo.Services
         private async Task SyncCustomersAsync()
         {
             var response = await _httpClient.GetAsync("/api/customers");
+            response.EnsureSuccessStatusCode();
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
