@@ -145,8 +145,8 @@ namespace ZenleVo.Services
 
             byte[] key = GetOrCreateEncryptionKey();
 
-            byte[] nonce = new byte[12];
-            byte[] tag = new byte[16];
+            byte[] nonce;
+            byte[] tag;
             byte[] cipherBytes;
 
             using (FileStream fs = new FileStream(encryptedFilePath, FileMode.Open, FileAccess.Read))
